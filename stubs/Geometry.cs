@@ -66,7 +66,6 @@ namespace Autodesk.AutoCAD.Geometry
             return cross.DotProduct(referenceVector) < 0 ? 2 * Math.PI - angle : angle;
         }
 
-        public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3d operator -(Vector3d v) => v * -1;
         public static Vector3d operator *(Vector3d v, double d) => new Vector3d(v.X * d, v.Y * d, v.Z * d);
         public static Vector3d operator /(Vector3d v, double d) => v * (1 / d);
