@@ -316,9 +316,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     t = 0;
                 else if (q.IsEqualTo(b))
                     t = 1;
-                if ((p - q).Length < distance)
+                double d = (p - q).Length;
+                if (d < distance)
                 {
-                    distance = (p - q).Length;
+                    distance = d;
                     best = q;
                     param = i + t;
                 }
