@@ -1,5 +1,6 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace ArcEdit
 {
@@ -31,7 +32,7 @@ namespace ArcEdit
         {
             JigPromptAngleOptions jpao = new JigPromptAngleOptions(_msg);
             jpao.UseBasePoint = true;
-            jpao.BasePoint = _arc.Center;
+            jpao.BasePoint = _arc.Center.TransformBy(AcApp.DocumentManager.MdiActiveDocument.Editor.CurrentUserCoordinateSystem.Inverse());
             jpao.Cursor = CursorType.RubberBand;
 
             PromptDoubleResult pr = prompts.AcquireAngle(jpao);

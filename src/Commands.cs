@@ -131,7 +131,7 @@ namespace ArcEdit
                         if ((double)index == param)
                         {
                             ed.WriteMessage("\nErreur: le point cliqué est sur un sommet.");
-                            break;
+                            continue;
                         }
 
                         PlineJig jig = new PlineJig(pline, index);

@@ -53,15 +53,17 @@ namespace ArcEdit
             // keyword
             if (ppr.Status == PromptStatus.Keyword)
             {
+                // NoChange keeps Update from bending the segment again.
                 _pline.SetBulgeAt(_index, 0);
-                return SamplerStatus.OK;
+                return SamplerStatus.NoChange;
             }
             else if (ppr.Status == PromptStatus.OK)
             {
                 _pt = ppr.Value.Convert2d(_plane);
 
                 // pas de drag
-                if (ppr.Value.IsEqualTo(_dragPt) || _pt.IsEqualTo(_startPt) || _pt.IsEqualTo(_endPt))
+                // A point in line with the segment makes no arc either.
+                if (ppr.Value.IsEqualTo(_dragPt) || _pt.IsEqualTo(_startPt) || _pt.IsEqualTo(_endPt) || new Line2d(_startPt, _endPt).IsOn(_pt))
                 {
                     return SamplerStatus.NoChange;
                 }

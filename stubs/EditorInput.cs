@@ -26,8 +26,8 @@ namespace Autodesk.AutoCAD.EditorInput
 
         /// <summary>
         /// Queues what the user answers, in order: an entity picked at a point, as (ObjectId,
-        /// Point3d) with the point in UCS coordinates; a Point3d; an angle in radians as a double;
-        /// a keyword; Enter or Esc.
+        /// Point3d) with the point in UCS coordinates; a Point3d; an angle in radians as a double,
+        /// or as a Point3d where the prompt has a base point (both in UCS); a keyword; Enter or Esc.
         /// </summary>
         public void Answer(params object[] input)
         {
@@ -63,15 +63,19 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public PromptDoubleResult GetAngle(PromptAngleOptions options)
         {
-            object answer = Ask(options, a => a is double, out PromptStatus status);
-            return new PromptDoubleResult(status, answer as double? ?? 0);
+            object answer = Ask(options, a => a is double || options.UseBasePoint && a is Point3d, out PromptStatus status);
+            Point3d b = options.BasePoint;
+            return new PromptDoubleResult(status, answer is Point3d p ? Math.Atan2(p.Y - b.Y, p.X - b.X) : answer as double? ?? 0);
         }
 
-        /// <summary>The next answer is the final click: the jig's sampler takes it, then Update applies it.</summary>
+        /// <summary>
+        /// The next answer is the final click or keyword: the jig's sampler takes it, then Update
+        /// applies it when the sampler reports a change.
+        /// </summary>
         public PromptResult Drag(EntityJig jig)
         {
             JigPrompts prompts = new JigPrompts(this);
-            if (jig.Sampler(prompts) == SamplerStatus.OK && prompts.Status == PromptStatus.OK)
+            if (jig.Sampler(prompts) == SamplerStatus.OK)
                 jig.Update();
             return new PromptResult(prompts.Status);
         }

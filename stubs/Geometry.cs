@@ -154,10 +154,23 @@ namespace Autodesk.AutoCAD.Geometry
     }
 
     /// <summary>The arc from a start point through a point to an end point.</summary>
+    /// <summary>The unbounded line through two points.</summary>
+    public class Line2d
+    {
+        readonly Point2d point1, point2;
+
+        public Line2d(Point2d point1, Point2d point2) { this.point1 = point1; this.point2 = point2; }
+
+        public bool IsOn(Point2d point) => Math.Abs((point2.X - point1.X) * (point.Y - point1.Y) - (point.X - point1.X) * (point2.Y - point1.Y))
+            <= 1e-10 * Math.Sqrt(Math.Pow(point2.X - point1.X, 2) + Math.Pow(point2.Y - point1.Y, 2));
+    }
+
     public class CircularArc2d
     {
         public CircularArc2d(Point2d startPoint, Point2d point, Point2d endPoint)
         {
+            if (new Line2d(startPoint, endPoint).IsOn(point))
+                throw new ArgumentException("No circle passes through three collinear points.");
             // The arc through the middle point sweeps 2π less twice the angle that the ends make
             // at that point (the inscribed angle).
             double angle = Math.Atan2(startPoint.Y - point.Y, startPoint.X - point.X) - Math.Atan2(endPoint.Y - point.Y, endPoint.X - point.X);

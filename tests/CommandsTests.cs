@@ -134,7 +134,8 @@ namespace ArcEdit.Tests
         {
             Ellipse ellipse = new Ellipse(new Point3d(5, 5, 0), Vector3d.ZAxis, new Vector3d(4, 0, 0), 0.5, 0, 2 * Math.PI);
             // A full ellipse has nothing to close: Fermer is refused and the angle asked again.
-            Run("ArcEdit", (Add(ellipse), ellipse.Center), "Fermer", 1.0, 2.0);
+            // The end is clicked at 2 rad from the centre, in the ellipse's own UCS.
+            Run("ArcEdit", (Add(ellipse), ellipse.Center), "Fermer", 1.0, new Point3d(Math.Cos(2), Math.Sin(2), 0));
 
             Ellipse arc = Assert.IsType<Ellipse>(Assert.Single(Drawing()));
             Assert.True(ellipse.IsErased);
@@ -170,11 +171,13 @@ namespace ArcEdit.Tests
             double c = Math.Cos(Math.PI / 6), s = Math.Sin(Math.PI / 6);
             ed.CurrentUserCoordinateSystem = new Matrix3d(new double[] { c, -s, 0, 0, s, c, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
             Arc arc = NewArc();
-            Run("ArcEdit", (Add(arc), arc.Center), 0.5, 1.0);
+            // The end is clicked straight above the centre, in UCS coordinates.
+            Point3d center = arc.Center.TransformBy(ed.CurrentUserCoordinateSystem.Inverse());
+            Run("ArcEdit", (Add(arc), arc.Center), 0.5, new Point3d(center.X, center.Y + 1, 0));
 
             Arc result = (Arc)Assert.Single(Drawing());
             Assert.Equal(0.5 + Math.PI / 6, result.StartAngle, 9);
-            Assert.Equal(1.0 + Math.PI / 6, result.EndAngle, 9);
+            Assert.Equal(Math.PI / 2 + Math.PI / 6, result.EndAngle, 9);
         }
 
         [Fact]
@@ -204,9 +207,11 @@ namespace ArcEdit.Tests
         {
             Polyline pline = Square(false);
             ObjectId id = Add(pline);
-            Run("CurveSegment", (id, new Point3d(5, 0, 0)), new Point3d(5, 5, 0), (id, new Point3d(10, 5, 0)), new Point3d(12, 5, 0), Editor.Enter);
+            Run("CurveSegment", (id, new Point3d(5, 0, 0)), new Point3d(5, 5, 0), (id, new Point3d(10, 5, 0)), new Point3d(12, 5, 0),
+                (id, new Point3d(5, 10, 0)), new Point3d(20, 10, 0), Editor.Enter);
 
-            // A half circle clockwise, then a sagitta of 2 on a chord of 10, counter-clockwise.
+            // A half circle clockwise, then a sagitta of 2 on a chord of 10, counter-clockwise, then
+            // a click in line with the segment, which makes no arc.
             Assert.Equal(new[] { -1, 0.4, 0, 0 }, Bulges(pline));
         }
 
