@@ -153,7 +153,6 @@ namespace Autodesk.AutoCAD.Geometry
         internal Vector3d Normal { get; }
     }
 
-    /// <summary>The arc from a start point through a point to an end point.</summary>
     /// <summary>The unbounded line through two points.</summary>
     public class Line2d
     {
@@ -165,6 +164,7 @@ namespace Autodesk.AutoCAD.Geometry
             <= 1e-10 * Math.Sqrt(Math.Pow(point2.X - point1.X, 2) + Math.Pow(point2.Y - point1.Y, 2));
     }
 
+    /// <summary>The arc from a start point through a point to an end point.</summary>
     public class CircularArc2d
     {
         public CircularArc2d(Point2d startPoint, Point2d point, Point2d endPoint)
