@@ -128,7 +128,7 @@ namespace ArcEdit
                             origin, xAxis, yAxis, pline.Normal);
 
                         // if clicked on a vertex, we ignore it
-                        if ((double)index == param)
+                        if (index == param)
                         {
                             ed.WriteMessage("\nErreur: le point cliqué est sur un sommet.");
                             continue;

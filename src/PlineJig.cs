@@ -25,7 +25,7 @@ namespace ArcEdit
             _pline = pline;
             _index = index;
             _startPt = pline.GetPoint2dAt(index);
-            _endPt = pline.GetPoint2dAt(((index + 1) % pline.NumberOfVertices));
+            _endPt = pline.GetPoint2dAt((index + 1) % pline.NumberOfVertices);
             _plane = new Plane(Point3d.Origin, pline.Normal);
         }
 
